@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using UnityEngine;
 
-using GameObjects;
 
 public class KiekkoNet : GameParser, GameReceiver
 {
