@@ -20,12 +20,11 @@ public class GameDisplay {
 	private Font font_teams;
 	
 	/// <summary>
-	/// The parameter order is score, clock, teams, and the first font goes to font_clock, so Game
-	/// passes font_score as the clock font and font_clock as the score font.
+	/// The parameter order is score, clock, teams, as Game passes them.
 	/// </summary>
 	public GameDisplay(Font f1, Font f2, Font f3) {
-		font_clock = f1;
-		font_score = f2;
+		font_score = f1;
+		font_clock = f2;
 		font_teams = f3;
 		init();
 	}

@@ -834,8 +834,8 @@ public class KiekkoNet : GameParser, GameReceiver
 		string s = (c ? string.Empty : "dis") + "connected";
 		if(!c) {
 			inroom = false;
-			// myid set to 0, not -1, so Update's mouse handling still runs after a disconnect.
-			myid = 0;
+			// -1 means no player, so Update's mouse handling stops after a disconnect.
+			myid = -1;
 		}
 		print("*** "+s);
 		gd.setPing(s);

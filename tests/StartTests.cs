@@ -9,6 +9,7 @@ public class StartTests {
 		Assert.Equal("--:--", c.text("clock"));
 		Assert.Equal("0-0", c.text("score"));
 		Assert.Equal("ping", c.text("ping"));
+		Assert.False(c.control("create room").Enabled);
 		Assert.NotNull(c.gg.printer);
 		Assert.NotNull(GameObject.Find("thepuck"));
 		Assert.NotNull(GameObject.Find("logo").GetComponent<Renderer>());
@@ -16,6 +17,13 @@ public class StartTests {
 		Assert.Equal(new[] { "north", "practice" }, c.control("north").Options);
 		Assert.Equal("settings", c.control("north").Window);
 		Assert.Equal("http://lobby.example/API/server/list", Client.lobby.lastPath);
+	}
+
+	[Fact]
+	public void TheClockAndTheScoreAreDrawnInTheirOwnFonts() {
+		Client c = new Client();
+		Assert.Same(c.game.font_clock, GameObject.Find("clock").GetComponent<GUIText>().font);
+		Assert.Same(c.game.font_score, GameObject.Find("score").GetComponent<GUIText>().font);
 	}
 
 	[Fact]
