@@ -58,6 +58,14 @@ public class Client {
 		return Host.Controls.FirstOrDefault(c => c.Text == text || (c.Options != null && c.Options.Contains(text)));
 	}
 
+	public bool shows(string text) {
+		return control(text) != null;
+	}
+
+	public bool window(string title) {
+		return Host.Controls.Any(c => c.Window == title);
+	}
+
 	public string text(string name) {
 		return GameObject.Find(name).GetComponent<GUIText>().text;
 	}

@@ -13,7 +13,7 @@ namespace UnityEngine {
 		public float Value;
 		public Rect Rect;
 		public GUIStyle Style;
-		internal int Line;
+		public int Line;
 	}
 
 	public class Event {

@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Plays the game server's part on loopback (TCP, and UDP on the same port) with the exact bytes
+/// that GameParser reads.
+/// </summary>
+public class FakeServer : IDisposable {
+	public int port;
+	public UdpClient udp;
+	public IPEndPoint udpPeer;
+	public List<string> seen = new List<string>();
+	private TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+	private NetworkStream stream;
+	private KeyedLines lines;
+	private Client c;
+
+	public FakeServer() {
+		listener.Start();
+		port = ((IPEndPoint) listener.LocalEndpoint).Port;
+		udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+	}
+
+	/// <summary>The game started with this server in the lobby's list, connected to it.</summary>
+	public Client connect(string name = "rink") {
+		Client.lobby.list = "[{\"name_en\":\"" + name + "\",\"host\":\"127.0.0.1\",\"port\":" + port + "}]";
+		c = new Client();
+		c.until(() => c.control(name) != null, "the server list");
+		c.type("click connect");
+		c.until(() => c.gg.net.connected, "the connection");
+		stream = listener.AcceptTcpClient().GetStream();
+		stream.ReadTimeout = 3000;
+		lines = new KeyedLines(stream);
+		Assert.Equal("V171,0", expect("V"));
+		return c;
+	}
+
+	/// <summary>Runs frames until the client sends a line starting with prefix.</summary>
+	public string expect(string prefix) {
+		Stopwatch sw = Stopwatch.StartNew();
+		for (;;) {
+			while (stream.DataAvailable) {
+				string l = lines.read();
+				seen.Add(l);
+				if (l.StartsWith(prefix))
+					return l;
+			}
+			Assert.True(sw.Elapsed.TotalSeconds < 5, "no line " + prefix + " among " + string.Join("|", seen));
+			Host.Frame();
+			Thread.Sleep(5);
+		}
+	}
+
+	/// <summary>Runs frames until a datagram arrives; its cookie prefix is dropped.</summary>
+	public byte[] receiveUDP() {
+		c.until(() => udp.Available > 0, "a datagram");
+		return udp.Receive(ref udpPeer).Skip(2).ToArray();
+	}
+
+	public void send(params object[] parts) {
+		stream.Write(Wire.pack(parts));
+	}
+
+	/// <summary>Sends and runs frames until the client has read it all.</summary>
+	public void deliver(params object[] parts) {
+		send(parts);
+		c.frames(0.1);
+	}
+
+	public void sendUDP(params object[] parts) {
+		byte[] b = Wire.pack(parts);
+		udp.Send(b, b.Length, udpPeer);
+	}
+
+	/// <summary>Y, S and a room list, as after the version line.</summary>
+	public void welcome(short myid, params byte[][] rooms) {
+		send('Y', Wire.pad("me", 10), 'S', myid, 'L', (short) rooms.Length);
+		foreach (byte[] r in rooms)
+			send(r);
+		c.frames(0.1);
+	}
+
+	/// <summary>A room as listed after L; a single update sends 'R' before it.</summary>
+	public static byte[] room(short cookie, string desc, string info, byte g1 = 0, byte g2 = 0, byte plr = 1, short spec = 0) {
+		byte[] inf = Wire.pad(info, 2);
+		return Wire.pack(g1, g2, (byte) desc.Length, desc, (byte) 0, (byte) 0, plr, (byte) 6, spec,
+			(byte) 2, (byte) 3, (byte) 5, (byte) 9, inf, cookie);
+	}
+
+	/// <summary>A player's name: id, team, flags, 9-byte name.</summary>
+	public static byte[] name(short id, byte team, byte flags, string name) {
+		return Wire.pack('n', id, team, flags, Wire.pad(name, 9));
+	}
+
+	public static byte[] state(byte state, byte g1, byte g2, short elapsed) {
+		return Wire.pack('G', state, g1, g2, (byte) 0, elapsed, (byte) 1, (byte) 3);
+	}
+
+	/// <summary>What the server sends on a join: titles, colours, no logo, the players, owner, boss, count, lobby state.</summary>
+	public void join(params byte[][] players) {
+		send('T', Wire.pad("Friday game", 31), Wire.pad("Hawks", 32), Wire.pad("Owls", 32));
+		send('C', -1, -16776961, -16777216, -1645056, -16726016, -16777216, (byte) 0, (byte) 0);
+		send('l', (byte) 0);
+		foreach (byte[] p in players)
+			send(p);
+		deliver('o', (byte) 1, 'B', (byte) 0, 'N', (short) players.Length, state(0, 0, 0, 0));
+	}
+
+	public void Dispose() {
+		c?.gg.net.setServer(null);
+		udp.Close();
+		listener.Stop();
+	}
+}
