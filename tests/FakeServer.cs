@@ -17,6 +17,7 @@ public class FakeServer : IDisposable {
 	public UdpClient udp;
 	public IPEndPoint udpPeer;
 	public List<string> seen = new List<string>();
+	private Queue<string> unread = new Queue<string>();
 	private TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 	private NetworkStream stream;
 	private KeyedLines lines;
@@ -42,13 +43,23 @@ public class FakeServer : IDisposable {
 		return c;
 	}
 
-	/// <summary>Runs frames until the client sends a line starting with prefix.</summary>
+	/// <summary>The lines that the client has sent since the last call.</summary>
+	public List<string> drain() {
+		List<string> got = new List<string>();
+		while (stream.DataAvailable)
+			got.Add(lines.read());
+		seen.AddRange(got);
+		got.ForEach(unread.Enqueue);
+		return got;
+	}
+
+	/// <summary>Runs frames until the client sends a line starting with prefix; lines before it are passed over.</summary>
 	public string expect(string prefix) {
 		Stopwatch sw = Stopwatch.StartNew();
 		for (;;) {
-			while (stream.DataAvailable) {
-				string l = lines.read();
-				seen.Add(l);
+			drain();
+			while (unread.Count > 0) {
+				string l = unread.Dequeue();
 				if (l.StartsWith(prefix))
 					return l;
 			}
@@ -111,6 +122,26 @@ public class FakeServer : IDisposable {
 		foreach (byte[] p in players)
 			send(p);
 		deliver('o', (byte) 1, 'B', (byte) 0, 'N', (short) players.Length, state(0, 0, 0, 0));
+	}
+
+	/// <summary>Connected, in room 6 after pressing the button ("Join" or "Spectate").</summary>
+	public Client joined(string button, params byte[][] players) {
+		Client c = connect();
+		welcome(3, room(6, "open ice", ""));
+		c.type("click public");
+		c.type("click open ice");
+		c.type("click " + button);
+		Assert.Equal(button[0] + "6", expect(button.Substring(0, 1)));
+		join(players);
+		c.until(() => c.window("Friday game"), "the room lobby");
+		return c;
+	}
+
+	/// <summary>Joined as player 3 on team 1 beside the given players, the game on.</summary>
+	public Client game(params byte[][] players) {
+		Client c = joined("Join", players.Prepend(name(3, 1, 0, "me")).ToArray());
+		deliver(state(1, 0, 0, 0));
+		return c;
 	}
 
 	public void Dispose() {

@@ -102,22 +102,10 @@ public class NetTests {
 		return Host.Controls.Where(k => k.Line == first.Line).Select(k => k.Text).ToArray();
 	}
 
-	static Client joined(FakeServer s, string button, params byte[][] players) {
-		Client c = s.connect();
-		s.welcome(3, room(6, "open ice", ""));
-		c.type("click public");
-		c.type("click open ice");
-		c.type("click " + button);
-		Assert.Equal(button[0] + "6", s.expect(button.Substring(0, 1)));
-		s.join(players);
-		c.until(() => c.window("Friday game"), "the room lobby");
-		return c;
-	}
-
 	[Fact]
 	public void JoinOpensTheRoomLobbyWithBothTeams() {
 		using FakeServer s = new FakeServer();
-		Client c = joined(s, "Join", name(3, 1, 0, "me"), name(4, 2, 0, "bot"));
+		Client c = s.joined("Join", name(3, 1, 0, "me"), name(4, 2, 0, "bot"));
 		Assert.True(c.shows("Hawks") && c.shows("Owls") && c.shows("me") && c.shows("bot"));
 		Assert.False(c.window("main menu"));
 		Assert.Equal(new Color(0, 0, 1, 1), c.gg.jersey.team1[1]);
@@ -126,7 +114,7 @@ public class NetTests {
 	[Fact]
 	public void SpectateOpensTheRoomLobbyWithoutThePlayerInATeam() {
 		using FakeServer s = new FakeServer();
-		Client c = joined(s, "Spectate", name(3, 0, 0, "me"), name(4, 1, 0, "bot"), name(5, 2, 0, "bot2"));
+		Client c = s.joined("Spectate", name(3, 0, 0, "me"), name(4, 1, 0, "bot"), name(5, 2, 0, "bot2"));
 		Assert.True(c.shows("bot") && c.shows("bot2"));
 		Assert.False(c.shows("me"));
 	}
@@ -159,7 +147,7 @@ public class NetTests {
 	[Fact]
 	public void TheRoomLobbyTogglesReadyAndChangesTeam() {
 		using FakeServer s = new FakeServer();
-		Client c = joined(s, "Join", name(3, 1, 0, "me"), name(4, 2, 1, "bot"));
+		Client c = s.joined("Join", name(3, 1, 0, "me"), name(4, 2, 1, "bot"));
 		Assert.Equal(new[] { "bot", "r" }, rowOf(c, "bot"));
 		c.type("click ready");
 		Assert.Equal("r1", s.expect("r"));

@@ -129,13 +129,19 @@ namespace UnityEngine {
 
 		public string text { get { return Encoding.UTF8.GetString(bytes); } }
 
-		/// <summary>Width and height come from the PNG header; anything else gives Unity's 8x8.</summary>
+		/// <summary>
+		/// Width and height come from the PNG header (anything else gives Unity's 8x8); the image
+		/// is not decoded, every pixel is opaque white.
+		/// </summary>
 		public Texture2D texture {
 			get {
 				byte[] b = bytes;
-				if (b.Length < 24 || b[1] != 'P' || b[2] != 'N' || b[3] != 'G')
-					return new Texture2D(8, 8);
-				return new Texture2D(b[16] << 24 | b[17] << 16 | b[18] << 8 | b[19], b[20] << 24 | b[21] << 16 | b[22] << 8 | b[23]);
+				bool png = b.Length >= 24 && b[1] == 'P' && b[2] == 'N' && b[3] == 'G';
+				Texture2D t = png ? new Texture2D(b[16] << 24 | b[17] << 16 | b[18] << 8 | b[19], b[20] << 24 | b[21] << 16 | b[22] << 8 | b[23]) : new Texture2D(8, 8);
+				Color32[] white = new Color32[t.width * t.height];
+				Array.Fill(white, new Color32(255, 255, 255, 255));
+				t.SetPixels32(white);
+				return t;
 			}
 		}
 	}

@@ -95,15 +95,16 @@ namespace UnityEngine {
 
 		public static void DragWindow(Rect r) {}
 
-		/// <summary>A left press on the bar moves the value to that point of its range.</summary>
+		/// <summary>
+		/// A left press on the bar moves the value to that point of its range, top to
+		/// bottom - size.
+		/// </summary>
 		public static float VerticalScrollbar(Rect r, float value, float size, float top, float bottom) {
 			GuiControl c = add("scrollbar", null);
 			c.Rect = shift(r);
 			Vector2 m = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
-			if (enabled && Input.down[0] && c.Rect.Contains(m)) {
-				value = top + (bottom - top) * (m.y - c.Rect.y) / c.Rect.height - size / 2;
-				value = System.Math.Max(top, System.Math.Min(value, bottom - size));
-			}
+			if (enabled && Input.down[0] && c.Rect.Contains(m))
+				value = top + System.Math.Max(0, bottom - size - top) * (m.y - c.Rect.y) / c.Rect.height;
 			c.Value = value;
 			return value;
 		}

@@ -21,7 +21,7 @@ namespace UnityEngine {
 		private static List<KeyValuePair<MonoBehaviour, IEnumerator>> coroutines = new List<KeyValuePair<MonoBehaviour, IEnumerator>>();
 		private static Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
 		private static Stopwatch clock = Stopwatch.StartNew();
-		private static float waitUntil;
+		private static float waitUntil, skipped;
 		private static bool doubleClick;
 
 		/// <summary>The controls that the last GUI pass drew.</summary>
@@ -38,6 +38,7 @@ namespace UnityEngine {
 			Screen.fullScreen = false;
 			QualitySettings.vSyncCount = 0;
 			clock.Restart();
+			skipped = 0;
 			Time.time = 0;
 			waitUntil = 0;
 		}
@@ -85,8 +86,13 @@ namespace UnityEngine {
 			}
 		}
 
+		/// <summary>Moves the clock on, as if that many seconds had passed since the last frame.</summary>
+		public static void Advance(float seconds) {
+			skipped += seconds;
+		}
+
 		public static void Frame() {
-			float now = (float) clock.Elapsed.TotalSeconds;
+			float now = (float) clock.Elapsed.TotalSeconds + skipped;
 			Time.deltaTime = Time.time == 0 ? 0 : now - Time.time;
 			Time.smoothDeltaTime = Time.deltaTime;
 			Time.time = now;
