@@ -121,6 +121,9 @@ namespace UnityEngine {
 				if (c.started && live(c)) {
 					GUI.enabled = true;
 					GUI.color = Color.white;
+					GUI.window = null;
+					GUI.lines.Clear();
+					GUI.offsets.Clear();
 					call(c, "OnGUI");
 				}
 			}

@@ -79,9 +79,12 @@ public class GameServer {
 		}
 	}
 
+	/// <summary>A room with a bot on team 2; a practice room has none.</summary>
 	private Room addRoom(string desc, string info) {
 		Room r = new Room { cookie = nextCookie++, desc = desc, info = info };
 		rooms.Add(r);
+		if (info == "P")
+			return r;
 		Player bot = new Player { id = nextBot++, team = 2, ready = true, x = 500, y = CENTER_Y };
 		bot.name = "bot" + bot.id;
 		r.players.Add(bot);
@@ -244,7 +247,10 @@ public class GameServer {
 			(short) r.spectators.Count, (byte) 1, (byte) 3, (byte) (GAME_SECONDS / 60), (byte) MAX_GOALS, Wire.pad(r.info, 2), r.cookie);
 	}
 
+	/// <summary>Nothing while there are no rooms, since the client reads a room after L in any case.</summary>
 	private byte[] roomList() {
+		if (rooms.Count == 0)
+			return new byte[0];
 		return Wire.pack('L', (short) rooms.Count, rooms.Select(roomBody).SelectMany(b => b).ToArray());
 	}
 
