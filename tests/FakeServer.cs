@@ -124,10 +124,16 @@ public class FakeServer : IDisposable {
 		deliver('o', (byte) 1, 'B', (byte) 0, 'N', (short) players.Length, state(0, 0, 0, 0));
 	}
 
+	/// <summary>Connected and welcomed as player 3, with room 6 "open ice" listed.</summary>
+	public Client lobby(string name = "rink") {
+		Client c = connect(name);
+		welcome(3, room(6, "open ice", ""));
+		return c;
+	}
+
 	/// <summary>Connected, in room 6 after pressing the button ("Join" or "Spectate").</summary>
 	public Client joined(string button, params byte[][] players) {
-		Client c = connect();
-		welcome(3, room(6, "open ice", ""));
+		Client c = lobby();
 		c.type("click public");
 		c.type("click open ice");
 		c.type("click " + button);

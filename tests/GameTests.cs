@@ -184,8 +184,7 @@ public class GameTests {
 	[Fact]
 	public void MessagesAreColouredFadeAndScrollBack() {
 		using FakeServer s = new FakeServer();
-		Client c = s.connect();
-		s.welcome(3, room(6, "open ice", ""));
+		Client c = s.lobby();
 		foreach (int color in new[] { 0, 1, 2, 3, 7 })
 			s.send(print("colour " + color, color));
 		c.frames(0.1);

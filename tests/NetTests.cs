@@ -7,8 +7,7 @@ public class NetTests {
 	[Fact]
 	public void ConnectShowsTheMainMenuAndDisconnectBringsBackTheSettings() {
 		using FakeServer s = new FakeServer();
-		Client c = s.connect();
-		s.welcome(3, room(6, "open ice", ""));
+		Client c = s.lobby();
 		Assert.True(c.shows("*** connected"), c.output + Host.Show());
 		Assert.True(c.window("main menu"), c.output + Host.Show());
 		Assert.False(c.window("settings"));
@@ -24,8 +23,7 @@ public class NetTests {
 	[Fact]
 	public void AfterADisconnectAClickStartsNoShot() {
 		using FakeServer s = new FakeServer();
-		Client c = s.connect();
-		s.welcome(3, room(6, "open ice", ""));
+		Client c = s.lobby();
 		c.type("click settings");
 		c.type("click disconnect");
 		c.type("press 0");
@@ -36,8 +34,7 @@ public class NetTests {
 	[Fact]
 	public void APingIsAnsweredAndKeysTheNextLines() {
 		using FakeServer s = new FakeServer();
-		Client c = s.connect();
-		s.welcome(3, room(6, "open ice", ""));
+		Client c = s.lobby();
 		s.send('P', 0x1234567);
 		Assert.StartsWith("p19088743,", s.expect("p"));
 		s.send('P', 777);
@@ -122,8 +119,7 @@ public class NetTests {
 	[Fact]
 	public void CreateRoomOnAPlainServerLandsInTheNewRoom() {
 		using FakeServer s = new FakeServer();
-		Client c = s.connect();
-		s.welcome(3, room(6, "open ice", ""));
+		Client c = s.lobby();
 		c.type("click settings");
 		c.type("click create room");
 		Assert.Matches(@"^Cunity,\d{5},3,99,0,2048,-1645056/-16726016/-16777216/0,-1/-16776961/-16777216/0$", s.expect("C"));
@@ -135,8 +131,7 @@ public class NetTests {
 	[Fact]
 	public void APracticeServerAsksForARoomByItself() {
 		using FakeServer s = new FakeServer();
-		Client c = s.connect("practice");
-		s.welcome(3, room(6, "open ice", ""));
+		Client c = s.lobby("practice");
 		Assert.Equal("C", s.expect("C"));
 		s.deliver('r', (short) 10);
 		Assert.Equal("C", s.expect("C"));
@@ -164,8 +159,7 @@ public class NetTests {
 	[Fact]
 	public void RawPacketsOfBothLengthFormsAreSkippedAndParsingGoesOn() {
 		using FakeServer s = new FakeServer();
-		Client c = s.connect();
-		s.welcome(3, room(6, "open ice", ""));
+		Client c = s.lobby();
 		byte[] big = new byte[133];
 		big[0] = 7;
 		s.deliver((byte) 0xC5, (byte) 2, big, (byte) 0x83, (byte) 9, (byte) 0, (byte) 0, 'z', (byte) 5, (byte) 2, 0, (short) 0, 0, "hello");
