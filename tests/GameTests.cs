@@ -55,9 +55,9 @@ public class GameTests {
 		Client c = s.game();
 		GameObject logo = c.gg.logo;
 		s.deliver('l', (byte) 18, "crest.gif?size=big");
-		c.until(() => logo.transform.localScale.x == 10, "the logo");
-		Assert.Equal("http://teamlogos.example/logo/crest.png", Client.lobby.lastPath);
-		Assert.Equal(8, logo.transform.localScale.z);
+		c.until(() => logo.transform.localScale.z == 8, "the logo");
+		Assert.Contains("downloading logo http://teamlogos.example/logo/crest.png\n", c.output.ToString());
+		Assert.Equal(10, logo.transform.localScale.x);
 		Texture2D tex = (Texture2D) logo.GetComponent<Renderer>().material.mainTexture;
 		Assert.Equal(0, tex.GetPixel(0, 0).a);
 		Assert.Equal(1, tex.GetPixel(60, 48).a);
