@@ -72,18 +72,16 @@ public class Client {
 }
 
 /// <summary>
-/// Answers GET requests on loopback: the server list as JSON and a PNG header for logos. Every
-/// HTTP request of the game goes here as the proxy.
+/// The lobby stand-in's answers on loopback, with a logo of 120x96. Every HTTP request of the game
+/// goes here as the proxy.
 /// </summary>
-public class Lobby {
-	public string list = "[]";
-	public string lastPath;
+public class Lobby : LobbyService {
 	private TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 
-	public Lobby() {
+	public Lobby() : base("[]", png(120, 96)) {
 		listener.Start();
 		HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint) listener.LocalEndpoint).Port);
-		new Thread(serve) { IsBackground = true }.Start();
+		new Thread(() => { for (;;) answer(listener.AcceptTcpClient()); }) { IsBackground = true }.Start();
 	}
 
 	public static byte[] png(int w, int h) {
@@ -92,20 +90,5 @@ public class Lobby {
 		b[18] = (byte) (w >> 8); b[19] = (byte) w;
 		b[22] = (byte) (h >> 8); b[23] = (byte) h;
 		return b;
-	}
-
-	private void serve() {
-		for (;;) {
-			using TcpClient c = listener.AcceptTcpClient();
-			NetworkStream s = c.GetStream();
-			StreamReader r = new StreamReader(s, Encoding.ASCII);
-			string path = r.ReadLine().Split(' ')[1];
-			while (r.ReadLine() != string.Empty) {}
-			lastPath = path;
-			byte[] body = path.EndsWith(".png") ? png(120, 96) : Encoding.UTF8.GetBytes(list);
-			byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
-			s.Write(head);
-			s.Write(body);
-		}
 	}
 }

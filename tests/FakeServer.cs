@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -16,7 +14,6 @@ public class FakeServer : IDisposable {
 	public int port;
 	public UdpClient udp;
 	public IPEndPoint udpPeer;
-	public List<string> seen = new List<string>();
 	private Queue<string> unread = new Queue<string>();
 	private TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 	private NetworkStream stream;
@@ -48,25 +45,23 @@ public class FakeServer : IDisposable {
 		List<string> got = new List<string>();
 		while (stream.DataAvailable)
 			got.Add(lines.read());
-		seen.AddRange(got);
 		got.ForEach(unread.Enqueue);
 		return got;
 	}
 
 	/// <summary>Runs frames until the client sends a line starting with prefix; lines before it are passed over.</summary>
 	public string expect(string prefix) {
-		Stopwatch sw = Stopwatch.StartNew();
-		for (;;) {
+		string found = null;
+		c.until(() => {
 			drain();
-			while (unread.Count > 0) {
+			while (found == null && unread.Count > 0) {
 				string l = unread.Dequeue();
 				if (l.StartsWith(prefix))
-					return l;
+					found = l;
 			}
-			Assert.True(sw.Elapsed.TotalSeconds < 5, "no line " + prefix + " among " + string.Join("|", seen));
-			Host.Frame();
-			Thread.Sleep(5);
-		}
+			return found != null;
+		}, "a line " + prefix);
+		return found;
 	}
 
 	/// <summary>Runs frames until a datagram arrives; its cookie prefix is dropped.</summary>

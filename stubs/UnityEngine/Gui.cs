@@ -86,7 +86,8 @@ namespace UnityEngine {
 		}
 
 		public static void BeginGroup(Rect r) {
-			offsets.Push(new Vector2(shift(r).x, shift(r).y));
+			Rect at = shift(r);
+			offsets.Push(new Vector2(at.x, at.y));
 		}
 
 		public static void EndGroup() {
