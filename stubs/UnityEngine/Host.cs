@@ -244,9 +244,14 @@ namespace UnityEngine {
 			foreach (GameObject go in objects) {
 				if (go.activeInHierarchy && go.GetComponent<Renderer>() != null) {
 					TextMesh tm = go.GetComponent<TextMesh>();
-					sb.Append("object " + go.name + " " + go.transform.position + (tm != null ? " \"" + tm.text + "\"" : "") + "\n");
+					Vector3 scale = go.transform.localScale;
+					string scaled = scale.x != 1 || scale.y != 1 || scale.z != 1 ? " scale " + scale : "";
+					sb.Append("object " + go.name + " " + go.transform.position + scaled + (tm != null ? " \"" + tm.text + "\"" : "") + "\n");
 				}
 			}
+			Camera cam = Camera.main;
+			if (cam != null)
+				sb.Append("camera " + cam.transform.position + " size " + cam.orthographicSize.ToString(CultureInfo.InvariantCulture) + "\n");
 			return sb.Append("---\n").ToString();
 		}
 
