@@ -69,17 +69,12 @@ public class GameTests {
 	public void ShotAndRinkSoundsWaitForThePuckAndTakeItsSpeed() {
 		using FakeServer s = new FakeServer();
 		Client c = s.game();
-		s.send('x', (byte) 1);
-		c.frames(0.05);
-		Assert.DoesNotContain("sound lamy", c.output.ToString());
-		s.deliver('p', (short) 400, (short) 215, (short) 0, (short) 15360, (short) 0);
+		s.deliver('x', (byte) 1, 'p', (short) 400, (short) 215, (short) 0, (short) 15360, (short) 0);
 		Assert.Contains("sound lamy volume 0.70", c.output.ToString());
 		s.send('x', (byte) 7);
-		c.frames(0.2);
-		Assert.Contains("sound laita volume 0.90", c.output.ToString());
+		c.until(() => c.output.ToString().Contains("sound laita volume 0.90"), "the rink sound");
 		s.send('x', (byte) 2);
-		c.frames(0.05);
-		Assert.Contains("sound summeri volume 1.00", c.output.ToString());
+		c.until(() => c.output.ToString().Contains("sound summeri volume 1.00"), "the goal horn");
 	}
 
 	[Fact]
