@@ -257,7 +257,11 @@ public class GameParser: MonoBehaviour {
 				string hh = string.Empty;
 				for (;;) {
 					char c;
-					c = (char) getChar();
+					int b = getChar();
+					// The server closed the stream before the blank line.
+					if (b == -1)
+						throw new EndOfStreamException();
+					c = (char) b;
 					hh += c;
 					if (c == '\n') {
 						hh = hh.TrimEnd();

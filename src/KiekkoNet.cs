@@ -149,7 +149,7 @@ public class KiekkoNet : GameParser, GameReceiver
 			}
 		}
 		// just in case we were already in the list
-		for(i++; i!=MAX_SUBSTITUTES; i++) {
+		for(i++; i<MAX_SUBSTITUTES; i++) {
 			if(substitutes[team][i] == ph) {
 				substitutes[team][i] = null;
 			}

@@ -146,7 +146,10 @@ public class KiekkoPrinter : MonoBehaviour {
 		
 		Color32[] cs = styles[i].normal.background.GetPixels32();
 		
-		// A new background texture is built per fade step so its alpha follows the text.
+		// A new background texture is built per fade step so its alpha follows the text; the one it
+		// replaces is destroyed, unless it is the line background that new lines share.
+		if(styles[i].normal.background != linebg)
+			Destroy(styles[i].normal.background);
 		styles[i].normal.background = makeBackground(BG_ALPHA * newAlpha / 255);
 	}
 	

@@ -141,8 +141,8 @@ public class Settings : MonoBehaviour {
 		if(GUILayout.Button(gg.net.connected ? "disconnect" : "connect")) {
 			if(gg.net.connected) {
 				gg.net.setServer(null);
-			} else {
-				// servers stays null until loadServers completes.
+			} else if(servers != null) {
+				// servers stays null until loadServers completes; until then connect does nothing.
 				gg.net.setServer(servers[servi]);
 			}
 		}

@@ -81,7 +81,8 @@ public class Lobby : LobbyService {
 	public Lobby() : base("[]", png(120, 96)) {
 		listener.Start();
 		HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint) listener.LocalEndpoint).Port);
-		new Thread(() => { for (;;) answer(listener.AcceptTcpClient()); }) { IsBackground = true }.Start();
+		// A test that holds the lock on the lobby keeps its answers back until it lets go.
+		new Thread(() => { for (;;) { TcpClient t = listener.AcceptTcpClient(); lock (this) answer(t); } }) { IsBackground = true }.Start();
 	}
 
 	public static byte[] png(int w, int h) {

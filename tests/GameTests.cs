@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -19,6 +20,10 @@ public class GameTests {
 	static void fixedCamera(Client c) {
 		c.type("click settings");
 		c.type("click camera follow");
+	}
+
+	static bool destroyed(Object o) {
+		return (bool) typeof(Object).GetField("destroyed", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 	}
 
 	static int shotPower(FakeServer s) {
@@ -165,6 +170,15 @@ public class GameTests {
 	}
 
 	[Fact]
+	public void ASubstituteBeyondAFullBenchStillJoinsTheGame() {
+		using FakeServer s = new FakeServer();
+		Client c = s.game();
+		for (short id = 10; id <= 30; id++)
+			s.send(name(id, 2, 4, "sub" + id));
+		c.until(() => c.gg.net.getSprites().ContainsKey(30), "the 21st substitute");
+	}
+
+	[Fact]
 	public void TheWheelZoomsWithinLimitsWhenTheCameraDoesNotFollow() {
 		Client c = new Client();
 		c.type("click camera follow");
@@ -188,10 +202,16 @@ public class GameTests {
 		Host.Advance(25);
 		Host.Frame();
 		Assert.Equal(127, ((Color32) c.control("colour 0").Style.normal.textColor).a);
+		Texture2D faded = c.control("colour 0").Style.normal.background;
+		Host.Advance(1);
+		Host.Frame();
+		Assert.True(destroyed(faded));
+		Assert.False(destroyed(c.control("colour 0").Style.normal.background));
 		for (int i = 0; i < 60; i++)
 			s.send(print("line " + i, 0));
 		c.frames(0.1);
 		Assert.True(c.shows("line 59") && !c.shows("line 54"));
+		Assert.False(destroyed(c.control("line 59").Style.normal.background));
 		c.type("mouse 790 106");
 		c.type("press 0");
 		c.frames(0.05);

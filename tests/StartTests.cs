@@ -20,6 +20,18 @@ public class StartTests {
 	}
 
 	[Fact]
+	public void ConnectBeforeTheServerListHasArrivedDoesNothing() {
+		Client.lobby.list = "[{\"name_en\":\"north\",\"host\":\"127.0.0.1\",\"port\":7001}]";
+		Client c;
+		lock (Client.lobby) {
+			c = new Client();
+			c.type("click connect");
+		}
+		Assert.DoesNotContain("Exception", c.output.ToString());
+		Assert.Null(c.gg.net.server);
+	}
+
+	[Fact]
 	public void TheClockAndTheScoreAreDrawnInTheirOwnFonts() {
 		Client c = new Client();
 		Assert.Same(c.game.font_clock, GameObject.Find("clock").GetComponent<GUIText>().font);
