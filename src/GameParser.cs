@@ -187,8 +187,7 @@ public class GameParser: MonoBehaviour {
 			if (stream == null)
 				return;
 			Debug.Log(e);
-			stream.Close();
-			stream= null;
+			disconnect();
 		}
 	}
 
@@ -277,6 +276,7 @@ public class GameParser: MonoBehaviour {
 		} catch (Exception e) {
 			print ("*** connection failed: " + e);
 			Debug.Log ("e=" + e);
+			client.Close();
 			stream= null;
 			return;
 		}
@@ -341,6 +341,9 @@ public class GameParser: MonoBehaviour {
 			return;
 		}
 		for (;;) {
+			// A handler's failed send may have disconnected.
+			if (stream == null)
+				return;
 			State st= (State) states[state];
 			if (st == null) {
 				Debug.Log("illegal state: " + state);
@@ -473,11 +476,14 @@ public class GameParser: MonoBehaviour {
 	}
 
 	private void sentUDP(IAsyncResult res) {
-		uc.EndSend(res);
+		// disconnect() may have closed the client meanwhile.
+		try {
+			uc.EndSend(res);
 
-		byte[] b = udpout.Count > 0 ? (byte[]) udpout.Dequeue() : null;
-		if (b != null)
-			uc.BeginSend(b, b.Length, new AsyncCallback(sentUDP), null);
+			byte[] b = udpout.Count > 0 ? (byte[]) udpout.Dequeue() : null;
+			if (b != null)
+				uc.BeginSend(b, b.Length, new AsyncCallback(sentUDP), null);
+		} catch (Exception e) { Debug.Log(e); }
 	}
 
 	/// <summary>
@@ -596,7 +602,7 @@ public class GameParser: MonoBehaviour {
 	}
 
 	private void udpPing(byte[] b) {
-		int t = parseLongAt(b, 0);
+		int t = parseLongAt(b, 1);
 		byte seq = b[5];
 		Debug.Log("udp ping reply: t=" + t + " seq=" + seq);
 	}
@@ -674,6 +680,8 @@ public class GameParser: MonoBehaviour {
 
 	private void stRoomList(byte[] buf) {
 		roomlistlen = parseWordAt(buf, 0);
+		// An empty list has no rooms to read.
+		if (roomlistlen > 0)
 			beginState("R");
 	}
 

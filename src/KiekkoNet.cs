@@ -1041,9 +1041,9 @@ public class KiekkoNet : GameParser, GameReceiver
 		if(i > 0) {
 			url = url.Substring(0,i);
 		}
-		// With no '.', LastIndexOf returns -1 and Substring throws.
+		// A name with no '.' is kept whole.
 		i = url.LastIndexOf('.');
-		url = url.Substring(0, i)+".png";
+		url = (i < 0 ? url : url.Substring(0, i))+".png";
 		String logo = "http://teamlogos.example/logo/"+url;
 		UnityEngine.Debug.Log("downloading logo "+logo);
 		logodl = new WWW(logo);

@@ -173,7 +173,7 @@ public class KiekkoPrinter : MonoBehaviour {
 			int old_age = (int) (prev-times[idx]);
 			if(didscroll) {
 				// scrollbar was just updated; reset all times, so that text doesn't disappear
-				times[idx] = now+i*prev;
+				times[idx] = now;
 				old_age=-1;
 			}
 

@@ -154,8 +154,9 @@ public class MainMenu : MonoBehaviour {
 			GameMessage.Room r = (GameMessage.Room) de.Value;
 			setRow(r);
 		}
-		// Before the first window frame page is still -1, which would index outside pagerows.
-		roomlist.setList(pagerows[page]);
+		// Before the first window frame page is still -1; that frame fills the list from pagerows.
+		if(page >= 0)
+			roomlist.setList(pagerows[page]);
 	}
 	
 	public void setRow(GameMessage.Room data) {

@@ -247,10 +247,7 @@ public class GameServer {
 			(short) r.spectators.Count, (byte) 1, (byte) 3, (byte) (GAME_SECONDS / 60), (byte) MAX_GOALS, Wire.pad(r.info, 2), r.cookie);
 	}
 
-	/// <summary>Nothing while there are no rooms, since the client reads a room after L in any case.</summary>
 	private byte[] roomList() {
-		if (rooms.Count == 0)
-			return new byte[0];
 		return Wire.pack('L', (short) rooms.Count, rooms.Select(roomBody).SelectMany(b => b).ToArray());
 	}
 
