@@ -291,7 +291,7 @@ public class KiekkoNet : GameParser, GameReceiver
 		float zmin = xmin;
 		float xmax = -xmin;
 		float zmax = xmax;
-		bool posside = (getState() == 1);
+		bool posside = (getState() == GS_GAME_ON);
 		{
 			Vector3 ppos = gg.pucksystem.transform.position;
 			float px = ppos.x;
@@ -427,7 +427,7 @@ public class KiekkoNet : GameParser, GameReceiver
 
 	void updateClock()
 	{
-		if(gstate != 1) {
+		if(gstate != GS_GAME_ON) {
 			return;
 		}
 		// elapsed_base is the server's second count at the last state message; local seconds since
@@ -952,7 +952,7 @@ public class KiekkoNet : GameParser, GameReceiver
 	{
 		gg.mainmenu.enabled = false;
 		/* state == 0: lobby, 1: ingame, 2: go to lobby, 3: intermission */
-		if(state == 0) {
+		if(state == GS_LOBBY) {
 			gg.roomlobby.setVisible(true);
 		} else {
 			gg.roomlobby.setVisible(false);
@@ -967,7 +967,7 @@ public class KiekkoNet : GameParser, GameReceiver
 	{
 		gg.mainmenu.enabled = true;
 		gg.roomlobby.setVisible(false);
-		gstate = 0;
+		gstate = GS_LOBBY;
 		gd.setClock("--:--");
 		clear();
 	}
@@ -1052,17 +1052,17 @@ public class KiekkoNet : GameParser, GameReceiver
 	public void receiveSfx(int sfx)
 	{
 		float vol = 1;
-		if(sfx == 1 || sfx == 7) {
+		if(sfx == SFX_SHOT || sfx == SFX_RINK) {
 			KiekkoPhysics kp = gg.pucksystem.GetComponent<KiekkoPhysics>();
 			kp.flipping();
 			float speed = Mathf.Sqrt(kp.vx*kp.vx + kp.vy*kp.vy);
 			// Volume grows with puck speed: 0 at speed 5, 1 at 30, before the sound's own offset;
 			// the result is clamped to 0..1.
 			vol = speed/25 - .2f;
-			if(sfx == 7) {
+			if(sfx == SFX_RINK) {
 				vol += .3f;
 			}
-			if(sfx == 1) {
+			if(sfx == SFX_SHOT) {
 				vol += .1f;
 			}
 			if(vol > 1) {
@@ -1073,8 +1073,8 @@ public class KiekkoNet : GameParser, GameReceiver
 		}
 		AudioSource au = gg.sfx[sfx].GetComponent<AudioSource>();
 		if(au != null) {
-			// Sounds 2 and 5 play from the origin; the rest play from the puck.
-			if(sfx == 2 || sfx == 5) {
+			// The goal horn and the game-end buzzer play from the origin; the rest play from the puck.
+			if(sfx == SFX_GOAL || sfx == SFX_GAME_END) {
 				au.transform.position = new Vector3(0,0,0);
 			} else {
 				au.transform.position = gg.pucksystem.transform.position;
@@ -1097,28 +1097,28 @@ public class KiekkoNet : GameParser, GameReceiver
 
 		KiekkoPhysics kp = sprite.GetComponent<KiekkoPhysics>();
 		switch(attr) {
-		case 1:
+		case SA_X:
 			sprite.transform.position = new Vector3(value, 0,
 					sprite.transform.position.z);
 			break;
-		case 2:
+		case SA_Y:
 			// Server y grows the opposite way to rink z, so it is negated, as in mouseMoved.
 			sprite.transform.position = new Vector3(sprite.transform.position.x,
 					0, -value);
 			break;
-		case 3:
+		case SA_DIR:
 			kp.setDir(value);
 			break;
-		case 5:
+		case SA_SDIR:
 			kp.setStickDir(value);
 			break;
-		case 6:
+		case SA_SLEN:
 			kp.setStickLen(value);
 			break;
-		case 4:
+		case SA_SPEED:
 			kp.speed = value;
 			break;
-		case 7:
+		case SA_FACING:
 			kp.setFacing(value);
 			break;
 		default:

@@ -79,10 +79,9 @@ public class KiekkoPhysics : MonoBehaviour, ListView.Entry {
 	}
 
 	public void Update() {
-		// A substitute (index 0 or above) is never moved; a parent state of 0 also freezes
-		// movement.
+		// A substitute (index 0 or above) is never moved; the lobby state also freezes movement.
 		if (subidx >= 0) return; // substitute
-		if (parent.getState() == 0) return;
+		if (parent.getState() == GameParser.GS_LOBBY) return;
 
 		float t = Time.smoothDeltaTime;
 		if(speed != 0) {
@@ -176,7 +175,7 @@ public class KiekkoPhysics : MonoBehaviour, ListView.Entry {
 	}
 
 	public void setDir(float f) {
-		((Component) movementDirection).transform.eulerAngles = new Vector3(0, -57.29578f * f, 0);
+		movementDirection.eulerAngles = new Vector3(0, -Mathf.Rad2Deg * f, 0);
 		dir = f;
 	}
 

@@ -80,6 +80,7 @@ namespace UnityEngine {
 
 	public static class Mathf {
 		public const float Deg2Rad = MathF.PI / 180;
+		public const float Rad2Deg = 1F / Deg2Rad;
 		public static float Abs(float f) { return Math.Abs(f); }
 		public static float Sign(float f) { return f >= 0 ? 1 : -1; }
 		public static float Min(float a, float b) { return Math.Min(a, b); }
