@@ -16,7 +16,7 @@ public class GameParser: MonoBehaviour {
 	private int isWebPlayer = -1;
 
 	private int idlen = 2;
-	private System.IO.Stream stream;
+	private Stream stream;
 	public Jersey jersey;
 
 	private int inptr, inlen;
@@ -786,26 +786,26 @@ public class GameParser: MonoBehaviour {
 	private void stName(byte[] buf)
 	{
 		int id= parseIdAt(buf, 0);
-		int real= buf[idlen+0];
-		int off = buf[idlen+1];
+		int team= buf[idlen+0];
+		int pflg = buf[idlen+1];
 		string name= parseStringAt(buf, idlen+2, 9);
-		receiver.receiveName(id, name, real, off);
+		receiver.receiveName(id, name, team, pflg);
 	}
 
 	private void stGameState(byte[] buf) {
-		int start= buf[0];
-		int b2 = buf[1];
+		int gstate= buf[0];
+		int score1 = buf[1];
 
-		int b3 = buf[2];
-		long b4 = buf[3];
+		int score2 = buf[2];
+		long flags = buf[3];
 
-		bool show_time_to_face_off = (b4 & 1) != 0;
-		bool show_time_to_start = (b4 & 2) != 0;
+		bool show_time_to_face_off = (flags & 1) != 0;
+		bool show_time_to_start = (flags & 2) != 0;
 
-		long b5 = parseWordAt(buf, 4);
-		int b6 = buf[6];
-		int b7 = buf[7];
-		receiver.receiveState(start, b2, b3, b4, show_time_to_face_off, show_time_to_start, b5, b6, b7);
+		long elapsed_base = parseWordAt(buf, 4);
+		int period = buf[6];
+		int pmax = buf[7];
+		receiver.receiveState(gstate, score1, score2, flags, show_time_to_face_off, show_time_to_start, elapsed_base, period, pmax);
 	}
 
 	private void stClearPenalties(byte[] buf) {
@@ -817,9 +817,9 @@ public class GameParser: MonoBehaviour {
 	}
 
 	private void stBlocking(byte[] buf) {
-		int ida= parseIdAt(buf, 0);
+		int id= parseIdAt(buf, 0);
 		byte b= buf[idlen];
-		receiver.receiveBlocking(ida, b != 0);
+		receiver.receiveBlocking(id, b != 0);
 	}
 
 	private void stMyId(byte[] buf) {
@@ -828,10 +828,10 @@ public class GameParser: MonoBehaviour {
 	}
 
 	private void stTitles(byte[] buf) {
-		string t= parseStringAt(buf, 0, 31);
-		string p= parseStringAt(buf, 31, 32);
-		string r= parseStringAt(buf, 63, 32);
-		receiver.receiveTitle(t, p, r);
+		string title= parseStringAt(buf, 0, 31);
+		string team1= parseStringAt(buf, 31, 32);
+		string team2= parseStringAt(buf, 63, 32);
+		receiver.receiveTitle(title, team1, team2);
 	}
 
 	private void stColors(byte[] buf) {
@@ -851,7 +851,7 @@ public class GameParser: MonoBehaviour {
 
 	private void stLogo(byte[] buf) {
 		// A 1-byte length precedes the logo text. stLogo2 reads the text using statelen.
-		beginState("l2", (int)buf[0]);
+		beginState("l2", buf[0]);
 	}
 
 	private void stLogo2(byte[] buf) {
@@ -860,9 +860,9 @@ public class GameParser: MonoBehaviour {
 	}
 
 	private void stLoading(byte[] buf) {
-		int i= parseIdAt(buf, 0);
+		int id= parseIdAt(buf, 0);
 		byte b= buf[idlen];
-		receiver.receiveLoading(i, b != 0);
+		receiver.receiveLoading(id, b != 0);
 	}
 
 	private void stOffsides(byte[] p) {
@@ -931,30 +931,30 @@ public class GameParser: MonoBehaviour {
 			SpriteData sd= new SpriteData();
 			sd.id = parseIdAt(buf, 0);
 			sd.info = buf[idlen];
-			int pos = 0;
+			int len = 0;
 			if ((sd.info & 128) != 0) {
-				pos += 2;
+				len += 2;
 			}
 			if ((sd.info & 64) != 0) {
-				pos += 2;
+				len += 2;
 			}
 			if ((sd.info & 32) != 0) {
-				pos += 2;
+				len += 2;
 			}
 			if ((sd.info & 16) != 0) {
-				pos += 2;
+				len += 2;
 			}
 			if ((sd.info & 8) != 0) {
-				pos += 2;
+				len += 2;
 			}
 			if ((sd.info & 4) != 0) {
-				pos++;
+				len++;
 			}
 			if ((sd.info & 2) != 0) {
-				pos++;
+				len++;
 			}
 			statedata= sd;
-			beginState("s3", pos);
+			beginState("s3", len);
 		}
 
 		private void stSprites3(byte[] p) {
