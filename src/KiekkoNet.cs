@@ -7,8 +7,8 @@ using UnityEngine;
 
 public class KiekkoNet : GameParser, GameReceiver
 {
-	// send a new mouse position N times a second
-	const float MOUSE_FREQ = 0.1f;
+	// send a new mouse position at most once in this many seconds
+	const float MOUSE_INTERVAL = 0.1f;
 
 	// desired cursor size
 	const int CURSORW = 12, CURSORH = 12;
@@ -47,7 +47,7 @@ public class KiekkoNet : GameParser, GameReceiver
 	bool admin;
 
 	int elapsed_base;
-	float elapsed_millis;
+	float elapsed_base_time;
 	int gstate;
 
 	WWW logodl;
@@ -116,7 +116,7 @@ public class KiekkoNet : GameParser, GameReceiver
 
 	static KiekkoPhysics getPhysics(GameObject go)
 	{
-		return (KiekkoPhysics)go.GetComponent<KiekkoPhysics>(); 
+		return go.GetComponent<KiekkoPhysics>(); 
 	}
 
 	public void setWantUDP(bool b)
@@ -432,7 +432,7 @@ public class KiekkoNet : GameParser, GameReceiver
 		}
 		// elapsed_base is the server's second count at the last state message; local seconds since
 		// then are added. E.g. base 125 plus 10 s gives 02:15.
-		int s = elapsed_base + (int)(Time.time-elapsed_millis);
+		int s = elapsed_base + (int)(Time.time-elapsed_base_time);
 		int m = s/60;
 		s -= m*60;
 		gd.setClock(string.Format("{0:00}:{1:00}", m, s));
@@ -618,7 +618,7 @@ public class KiekkoNet : GameParser, GameReceiver
 					Vector3 v2 = goalo.transform.position-mouse;
 					if(v2.x*v2.x + v2.z*v2.z < MAX_WRIST_CURSOR_DIST2) {
 						// A wrist shot is sent as a shot at full level 300 with the last field 2.
-						send(String.Concat(new object[]{"s", mx, ",", my, ",300,2"}));
+						send("s"+mx+","+my+",300,2");
 						return;
 					}
 				}
@@ -656,9 +656,8 @@ public class KiekkoNet : GameParser, GameReceiver
 			return;
 		}
 		// state changed
-		float t = Time.time;
 		if(b) {
-			last_block_time = t;
+			last_block_time = Time.time;
 		}
 		send(b ? "b1" : "b0");
 		blocking = b;
@@ -760,9 +759,9 @@ public class KiekkoNet : GameParser, GameReceiver
 			// flipped so screen-down is positive; e.g. x=-5, z=2 gives mx=340, my=191.
 			mx = (int)(mouse.x*12.0 + 400.0);
 			my = (int)(-mouse.z*12.0 + 215.0);
-			// Moves are throttled to one per MOUSE_FREQ (0.1 s), about ten a second; the local
+			// Moves are throttled to one per MOUSE_INTERVAL (0.1 s), about ten a second; the local
 			// cursor position still updates every frame.
-			if(Time.time-lastmouse > MOUSE_FREQ) {
+			if(Time.time-lastmouse > MOUSE_INTERVAL) {
 				lastmouse = Time.time;
 				moveTo(mx,my);
 			}
@@ -958,7 +957,7 @@ public class KiekkoNet : GameParser, GameReceiver
 			gg.roomlobby.setVisible(false);
 		}
 		this.elapsed_base = (int)elapsed_base;
-		this.elapsed_millis = Time.time;
+		this.elapsed_base_time = Time.time;
 		this.gstate = state;
 		gd.setScore(string.Empty+score1+" - "+score2);
 	}
@@ -1028,7 +1027,7 @@ public class KiekkoNet : GameParser, GameReceiver
 	public void receiveLogo(String url)
 	{
 		if(url == null || url == string.Empty) {
-			gg.logo.gameObject.SetActive(false);
+			gg.logo.SetActive(false);
 			return;
 		}
 		// A '?' at the start counts as no logo; any later query part is stripped, then the
@@ -1079,8 +1078,8 @@ public class KiekkoNet : GameParser, GameReceiver
 			} else {
 				au.transform.position = gg.pucksystem.transform.position;
 			}
-			au.GetComponent<AudioSource>().volume = vol;
-			au.GetComponent<AudioSource>().Play();
+			au.volume = vol;
+			au.Play();
 		}
 	}
 
