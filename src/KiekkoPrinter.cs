@@ -60,7 +60,7 @@ public class KiekkoPrinter : MonoBehaviour {
 		printcolors = new Color[4];
 		
 		printcolors[0] = new Color32(230,230,230,255);
-		printcolors[1] = new Color32(30,230,BG_ALPHA,255);
+		printcolors[1] = new Color32(30,230,130,255);
 		printcolors[2] = new Color32(0,230,0,255);
 		printcolors[3] = new Color32(255,150,30,255);
 		
@@ -140,11 +140,9 @@ public class KiekkoPrinter : MonoBehaviour {
 		else if(newAlpha > 255)
 			newAlpha = 255;
 		
-		Color32 c = (Color32) styles[i].normal.textColor;
+		Color32 c = styles[i].normal.textColor;
 		c.a = (byte) newAlpha;
 		styles[i].normal.textColor = c;
-		
-		Color32[] cs = styles[i].normal.background.GetPixels32();
 		
 		// A new background texture is built per fade step so its alpha follows the text; the one it
 		// replaces is destroyed, unless it is the line background that new lines share.
@@ -157,7 +155,7 @@ public class KiekkoPrinter : MonoBehaviour {
 		if(Screen.width != prevw || Screen.height != prevh) {
 			doLayout();
 		}
-		GUI.BeginGroup(new Rect(pos));
+		GUI.BeginGroup(pos);
 		float ry = 0;
 		float now = Time.time;
 		float prev = now - Time.deltaTime;
@@ -189,7 +187,7 @@ public class KiekkoPrinter : MonoBehaviour {
 		GUI.color=new Color(1,1,1,0.5f);
 		// Range starts at -MAX_LINES so the scroll value can put the first lines at the bottom of
 		// the view.
-		sbval = GUI.VerticalScrollbar(sbpos, sbval, (float) MAX_LINES, -MAX_LINES, nlines);
+		sbval = GUI.VerticalScrollbar(sbpos, sbval, MAX_LINES, -MAX_LINES, nlines);
 		didscroll = sbval != oldsb;
 	}
 }

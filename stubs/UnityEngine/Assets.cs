@@ -45,7 +45,6 @@ namespace UnityEngine {
 
 		public void SetPixel(int x, int y, Color c) { pixels[y * width + x] = c; }
 		public Color GetPixel(int x, int y) { return pixels[y * width + x]; }
-		public Color32[] GetPixels32() { return (Color32[]) pixels.Clone(); }
 		public void SetPixels32(Color32[] cs) { pixels = (Color32[]) cs.Clone(); }
 		public void Apply() {}
 	}
