@@ -28,13 +28,12 @@ public class GameMessage {
 			string s = String.Empty;
 			if (spec != 0)
 				s = "("+spec+")";
-			string[] cols = new string[] {
+			return new string[] {
 				desc, info,
 				String.Empty+g1+"-"+g2,
 				String.Empty+period+"/"+maxperiod,
 				String.Empty+plr+"/"+plrmax+s
 			};
-			return cols;
 		}
 		
 		/// <summary>

@@ -70,8 +70,7 @@ public class KiekkoPhysics : MonoBehaviour, ListView.Entry {
 	public string[] getColumns() {
 		string r = string.Empty;
 		if (ready) r = "r";
-		string[] a = new string[2] {plrname, r};
-		return a;
+		return new string[2] {plrname, r};
 	}
 
 	public string getId() {
